@@ -6,37 +6,19 @@ using System.Collections.Generic;
 
 namespace MassGen
 {
-    struct ActParam
+    public struct ActParam
     {
         public string compnName;
         public string paramName;
         public string paramValue;
     }
 
-    struct ActArch
+    public struct ActArch
     {
         public string outCompnName;
         public string outIntfName;
         public string inCompnName;
         public string inIntfName;
-    }
-
-    class MassVariable
-    {
-        public string vairable;
-        public string toolAlias;
-        public string toolMessage;
-        public string notifyMessage;
-        public string msgId;
-        public bool[] inRules;
-        public int refRuleNum;
-    }
-
-    class MassActuator
-    {
-        public List<ActParam> paramList = new List<ActParam>();
-        public List<ActArch> archList = new List<ActArch>();
-        public string destination = "";
     }
 
     class MassParser
@@ -1035,9 +1017,7 @@ namespace MassGen
                                 m_sWriter.WriteLine("    archList[" + i + "].recver_pid = " + arch.inCompnName + ";");
                                 m_sWriter.WriteLine("    archList[" + i + "].recver_msg_type = " + arch.inIntfName + ";");
                             }
-                            // This step adds the connection list size; the trailing note is copied
-                            // from the parameter step and names the wrong field.
-                            m_sWriter.WriteLine("    len += (sizeof(ArchSetting) * " + rule.ract.archList.Count.ToString() + ");  // for ActuatorMeta.param_list");
+                            m_sWriter.WriteLine("    len += (sizeof(ArchSetting) * " + rule.ract.archList.Count.ToString() + ");  // for ActuatorMeta.conn_list");
                         }
 
                     }
