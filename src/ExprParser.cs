@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Text.RegularExpressions;
 
 namespace MassGen
 {
@@ -137,8 +138,7 @@ namespace MassGen
                     // strings
                     strtmp = strtmp.Replace('.', '_');
                   
-                    // An unknown name is dropped silently, so its place in the output is empty,
-                    // e.g. "x + 1" with no x gives "+1".
+                    // An unknown name is refused, so it never leaves an operator without its operand.
                     if (tbVariables.ContainsKey(strtmp))
                     {
                         MassVariable massvar = (MassVariable)tbVariables[strtmp];
@@ -146,9 +146,15 @@ namespace MassGen
                         // becomes "s->a_var>1".
                         parseResult += "s->" + massvar.vairable;
 
-                        massvar.inRules[mRuleIdx] = true;
-                        massvar.refRuleNum++;
+                        // Counted once per rule, as in Parse1.
+                        if (massvar.inRules[mRuleIdx] == false)
+                        {
+                            massvar.inRules[mRuleIdx] = true;
+                            massvar.refRuleNum++;
+                        }
                     }
+                    else
+                        throw new Exception("unknown variable used in the condition setting!");
                 }
                 else if (TOKENTYPE.JUNK == state)
                 {
@@ -175,17 +181,16 @@ namespace MassGen
                 string key = (string)iter.Key;
                 MassVariable massvar = (MassVariable)iter.Value;
 
-                // make the key compatible with variable string in strexpr
-                strresult = strresult.Replace('.', '_');
+                // make the key compatible with variable string in strexpr; a '.' in a number stays
+                strresult = Regex.Replace(strresult, @"(?<=[A-Za-z][\w.]*)\.", "_");
 
-                // This is a substring match, so key "ab" also replaces part of "abc"; results
-                // depend on Hashtable enumeration order.
-                if (strresult.Contains(key))
+                // Only a whole name matches: not part of a longer name, nor the "s->" text put in
+                // for an earlier key.
+                Regex name = new Regex(@"(?<!\w|->)" + Regex.Escape(key) + @"(?!\w|->)");
+                if (name.IsMatch(strresult))
                 {
-                    // The inserted "s->" text is then searched by later keys, so a key that occurs
-                    // inside it is replaced again.
-                    strresult = strresult.Replace(key, "s->" + massvar.vairable);
-                    // Counted once per rule, unlike Parse, which counts every occurrence.
+                    strresult = name.Replace(strresult, "s->" + massvar.vairable);
+                    // Counted once per rule, as in Parse.
                     if (massvar.inRules[mRuleIdx] == false)
                     {
                         massvar.inRules[mRuleIdx] = true;

@@ -247,6 +247,7 @@ namespace MassGen
                     // notify variable created by the notify interface
                     MassVariable var = new MassVariable();
                     var.toolAlias = comp.alias;
+                    var.toolName = comp.name;
                     var.toolMessage = intf.name;
                     var.notifyMessage = "MASS_MSG_" + intf.name;
                     // Each notify interface gets the next message number, starting at
@@ -777,9 +778,10 @@ namespace MassGen
             m_sWriter.WriteLine("    PostDestMsg* pdmsg;");
             m_sWriter.WriteLine();
             m_sWriter.WriteLine("    //set default (the first rule) connections");
-            // Only rule 0's proactive actuator is used as the startup wiring, so an empty Rules
-            // section (or none) makes this index throw while generating.
-            this.GenerateActuator(mMassRules[0].pact, true);
+            // Only rule 0's proactive actuator is used as the startup wiring; a script without
+            // rules has none.
+            if (mMassRules.Count > 0)
+                this.GenerateActuator(mMassRules[0].pact, true);
             m_sWriter.WriteLine();
             m_sWriter.WriteLine("    //subscribe to measurement tools");
             this.GenerateToolSubscribe();
@@ -889,7 +891,7 @@ namespace MassGen
             // destination for later data.
             m_sWriter.WriteLine("    s->dest_addr = msg->saddr;");
             m_sWriter.WriteLine("    if (s->sync_pkt_len > 0 && s->sync_pkt != NULL)");
-            m_sWriter.WriteLine("      sys_post_net(MASSWARE_AGENT_PID, MASS_MSG_SYNC_REQUEST, s->sync_pkt_len, (void*)s->sync_pkt, SOS_MSG_RELEASE, s->dest_addr);");
+            m_sWriter.WriteLine("      sys_post_net(MASSWARE_AGENT_PID, MASS_MSG_SYNC_REQUEST, s->sync_pkt_len, (void*)s->sync_pkt, 0, s->dest_addr);");
             m_sWriter.WriteLine("    break;");
             m_sWriter.WriteLine("  }");
            
@@ -940,8 +942,8 @@ namespace MassGen
                 }
             }
 
-            // Without any reactive actuator no sync packet is built and no sync timer is started,
-            // so sync_pkt stays NULL with length zero.
+            // Without any reactive actuator no sync packet is built, so sync_pkt stays NULL with
+            // length zero; the timer whose timeout starts the components is started either way.
             if(reactive) // exist reactive rule -> generate sync msg
             {
                 m_sWriter.WriteLine("    ParamSetting * paramList;");
@@ -1029,12 +1031,12 @@ namespace MassGen
                 // two fall out of step the request is not sent.
                 m_sWriter.WriteLine("    if (len != s->sync_pkt_len) break;");
                 m_sWriter.WriteLine();
-                // The buffer is posted with SOS_MSG_RELEASE but its pointer stays in s->sync_pkt,
-                // where the reask and final cases use it again.
-                m_sWriter.WriteLine("    sys_post_net(MASSWARE_AGENT_PID, MASS_MSG_SYNC_REQUEST, s->sync_pkt_len, (void*)s->sync_pkt, SOS_MSG_RELEASE, s->dest_addr);");
-                m_sWriter.WriteLine("    sys_timer_start(SYNC_REQUEST_TID, SYNC_TIMER_INTERVAL, TIMER_ONE_SHOT);");
+                // The buffer is posted without SOS_MSG_RELEASE, so it stays the agent's: the reask
+                // case sends it again and the final case frees it.
+                m_sWriter.WriteLine("    sys_post_net(MASSWARE_AGENT_PID, MASS_MSG_SYNC_REQUEST, s->sync_pkt_len, (void*)s->sync_pkt, 0, s->dest_addr);");
               
             }
+            m_sWriter.WriteLine("    sys_timer_start(SYNC_REQUEST_TID, SYNC_TIMER_INTERVAL, TIMER_ONE_SHOT);");
         }
 
         private void GenerateDefaultParam()
@@ -1118,10 +1120,9 @@ namespace MassGen
                 m_sWriter.WriteLine(space + "pdmsg = (PostDestMsg*)sys_malloc(msg_size);");
                 m_sWriter.WriteLine(space + "pdmsg->dst_mod_id = MASSWARE_AGENT_PID;");
                 m_sWriter.WriteLine(space + "pdmsg->msg_type = " + v.notifyMessage + ";");
-                // Each subscription asks the tool to send its notify message back to the agent;
-                // the alias must be in mMassTools, since notify interfaces on masslets have no
-                // entry there.
-                m_sWriter.WriteLine(space + "sys_post(" + ((MassComponent)mMassTools[v.toolAlias]).name + ", " + v.toolMessage + ", msg_size, (void*)pdmsg, SOS_MSG_RELEASE);");
+                // Each subscription asks the component that declared the notify interface, tool
+                // or masslet, to send its notify message back to the agent.
+                m_sWriter.WriteLine(space + "sys_post(" + v.toolName + ", " + v.toolMessage + ", msg_size, (void*)pdmsg, SOS_MSG_RELEASE);");
             }
         
         }

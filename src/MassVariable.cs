@@ -19,14 +19,14 @@ namespace MassGen
         public const int MAXRULENUM = 10;   // max rules per massscript.
 
         public string toolAlias;        // be waiting variable
+        public string toolName;         // component that declared the notify interface
         public string toolMessage;      // toolAlias_messagename
         public string notifyMessage;    // .input_notifyMsgType.xpathvalue
         public string msgId;            // MASS_FILTER_ID_tid_messagename
         public string vairable;         // tid_messagename_xpath
         public bool[] inRules;          // is the variable used in any of the rules?
         /// <summary>
-        /// Parse raises this once per occurrence, so a variable used twice in one rule adds 2;
-        /// Parse1 raises it once per rule.
+        /// Parse and Parse1 raise this once per rule, however often the rule uses the variable.
         /// </summary>
         public int refRuleNum;          // result[i] is rule[i], variable is refereneced or not
     }

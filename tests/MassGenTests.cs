@@ -110,6 +110,11 @@ namespace MassGen.Tests
             Assert.Contains("\n    pdmsg->msg_type = MASS_MSG_temp_humid;\n    sys_post(TEMP_PID, temp_humid, msg_size, (void*)pdmsg, SOS_MSG_RELEASE);\n", timeout);
             Assert.Contains("\n    sys_post_value(TEMP_PID, temp_start, 0x00ffff00, 0);\n", timeout);
             Assert.Contains("\n    sys_post_value(FILTER_PID, filter_start, 0x00ffff00, 0);\n", timeout);
+
+            string masslet = Script.Replace("<interf><name>in</name><intfId>31</intfId>", "<interf><name>alarm</name><intfId>33</intfId><itype>Notify</itype></interf><interf><name>in</name><intfId>31</intfId>");
+            string noRules = Case(Generate(masslet.Remove(masslet.IndexOf("<Rules>"), masslet.IndexOf("</DecisionEngine>") - masslet.IndexOf("<Rules>"))), "MSG_TIMER_TIMEOUT");
+            Assert.Contains("\n    pdmsg->msg_type = MASS_MSG_avg_alarm;\n    sys_post(AVG_PID, avg_alarm, msg_size, (void*)pdmsg, SOS_MSG_RELEASE);\n", noRules);
+            Assert.Contains("\n    sys_post_value(TEMP_PID, temp_start, 0x00ffff00, 0);\n", noRules);
         }
 
         [Fact]
@@ -145,7 +150,8 @@ namespace MassGen.Tests
         [Fact]
         public void ReactiveActuatorBecomesTheSyncPacket()
         {
-            string init = Case(Generate(Script), "MSG_INIT");
+            string code = Generate(Script);
+            string init = Case(code, "MSG_INIT");
             Assert.Contains("\n    *(s->sync_pkt + len) = 1;\n    len += 1;  // for SyncRequest.act_num\n", init);
             Assert.Contains("\n    *(s->sync_pkt + len) = 2;\n    len += 1;  // for ActuatorMeta.act_index\n"
                 + "    *(s->sync_pkt + len) = 1;\n    len += 1;  // for ActuatorMeta.param_num\n"
@@ -159,12 +165,14 @@ namespace MassGen.Tests
                 + "    len += (sizeof(ArchSetting) * 1);  // for ActuatorMeta.conn_list\n", init);
             Assert.Contains("\n    s->sync_pkt_len += (sizeof(ArchSetting) * 1);  // for ActuatorMeta.conn_list\n", init);
             Assert.Contains("\n    if (len != s->sync_pkt_len) break;\n", init);
+            Assert.Contains("\n    sys_post_net(MASSWARE_AGENT_PID, MASS_MSG_SYNC_REQUEST, s->sync_pkt_len, (void*)s->sync_pkt, 0, s->dest_addr);\n", init);
+            Assert.Contains("\n      sys_post_net(MASSWARE_AGENT_PID, MASS_MSG_SYNC_REQUEST, s->sync_pkt_len, (void*)s->sync_pkt, 0, s->dest_addr);\n", Case(code, "MASS_MSG_SYNC_REASK"));
             Assert.Contains("\n    sys_timer_start(SYNC_REQUEST_TID, SYNC_TIMER_INTERVAL, TIMER_ONE_SHOT);\n", init);
 
             int reactive = Script.IndexOf("<Actuator><atype>reActive");
             string noReactive = Case(Generate(Script.Remove(reactive, Script.IndexOf("</rule>", reactive) - reactive)), "MSG_INIT");
             Assert.DoesNotContain("sync_pkt_len +=", noReactive);
-            Assert.DoesNotContain("sys_timer_start", noReactive);
+            Assert.Contains("\n    sys_timer_start(SYNC_REQUEST_TID, SYNC_TIMER_INTERVAL, TIMER_ONE_SHOT);\n", noReactive);
         }
 
         [Theory]
@@ -178,6 +186,7 @@ namespace MassGen.Tests
         [InlineData("MASSWARE.IN->", "MASSWARE.X->", "no such input interface in MassWare!")]
         [InlineData("MASSWARE.OUT(7)", "MASSWARE.X", "no such output interface in MassWare!")]
         [InlineData("temp.reading * 2", "temp.reading > 2", "unknown character used in the condition setting!")]
+        [InlineData("temp.reading * 2", "temp.level * 2", "unknown variable used in the condition setting!")]
         public void BadScriptIsRefused(string find, string replace, string message)
         {
             string path = WriteScript(Script.Replace(find, replace));
@@ -198,7 +207,7 @@ namespace MassGen.Tests
         public void Parse1SubstitutesAndCountsOncePerRule()
         {
             Hashtable variables = new Hashtable();
-            foreach (string name in new[] { "temp_reading", "temp_humid" })
+            foreach (string name in new[] { "temp_reading", "temp_humid", "temp_hum" })
             {
                 MassVariable variable = new MassVariable();
                 variable.vairable = "MASS_VAR_" + name;
@@ -207,14 +216,15 @@ namespace MassGen.Tests
             ExprParser parser = new ExprParser(variables);
             parser.SetIndex(3);
 
-            Assert.Equal("s->MASS_VAR_temp_reading * 2 + s->MASS_VAR_temp_humid - s->MASS_VAR_temp_reading",
-                parser.Parse1("temp.reading * 2 + temp.humid - temp.reading"));
+            Assert.Equal("s->MASS_VAR_temp_reading * 2.5 + s->MASS_VAR_temp_humid - s->MASS_VAR_temp_reading",
+                parser.Parse1("temp.reading * 2.5 + temp.humid - temp.reading"));
             MassVariable reading = (MassVariable)variables["temp_reading"];
             Assert.True(reading.inRules[3]);
             Assert.Equal(1, reading.refRuleNum);
 
+            parser.SetIndex(4);
             parser.Parse("temp.reading + temp.reading");
-            Assert.Equal(3, reading.refRuleNum);
+            Assert.Equal(2, reading.refRuleNum);
         }
     }
 }
