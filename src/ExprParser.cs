@@ -144,7 +144,7 @@ namespace MassGen
                         MassVariable massvar = (MassVariable)tbVariables[strtmp];
                         // Whitespace is not copied, so tokens are joined directly, e.g. "a > 1"
                         // becomes "s->a_var>1".
-                        parseResult += "s->" + massvar.vairable;
+                        parseResult += "s->" + massvar.variable;
 
                         // Counted once per rule, as in Parse1.
                         if (massvar.inRules[mRuleIdx] == false)
@@ -189,7 +189,7 @@ namespace MassGen
                 Regex name = new Regex(@"(?<!\w|->)" + Regex.Escape(key) + @"(?!\w|->)");
                 if (name.IsMatch(strresult))
                 {
-                    strresult = name.Replace(strresult, "s->" + massvar.vairable);
+                    strresult = name.Replace(strresult, "s->" + massvar.variable);
                     // Counted once per rule, as in Parse.
                     if (massvar.inRules[mRuleIdx] == false)
                     {

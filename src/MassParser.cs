@@ -253,7 +253,7 @@ namespace MassGen
                     // Each notify interface gets the next message number, starting at
                     // MASS_MSG_BASE, in the order the components appear in the file.
                     var.msgId = "MOD_MSG_START + " + (mMassMsgIdx++);
-                    var.vairable = "MASS_VAR_" + intf.name;
+                    var.variable = "MASS_VAR_" + intf.name;
                     
                     // The key is the alias-prefixed interface name; a second notify interface with
                     // the same full name throws from Hashtable.Add.
@@ -683,7 +683,7 @@ namespace MassGen
                 MassVariable v = (MassVariable) vi.Value;
                 // One 32-bit field is added per notify variable; the names must match the ones the
                 // rule expressions use.
-                m_sWriter.WriteLine("  uint32_t " + v.vairable + ";");
+                m_sWriter.WriteLine("  uint32_t " + v.variable + ";");
             }
 
             m_sWriter.WriteLine("  uint16_t dest_addr;");
@@ -755,7 +755,7 @@ namespace MassGen
             while(en.MoveNext())
             {
                 MassVariable var = (MassVariable) en.Value;
-                m_sWriter.WriteLine("    s->" + var.vairable + " = 0;");
+                m_sWriter.WriteLine("    s->" + var.variable + " = 0;");
             }
 
             m_sWriter.WriteLine();
@@ -805,7 +805,7 @@ namespace MassGen
                 m_sWriter.WriteLine();
                 // The first four bytes of the notify payload are stored byte-swapped via ehtonl
                 // into the rule variable before any rule condition is tested.
-                m_sWriter.WriteLine("    s->" + var.vairable + " = ehtonl(*((uint32_t*)(msg->data)));");                    
+                m_sWriter.WriteLine("    s->" + var.variable + " = ehtonl(*((uint32_t*)(msg->data)));");                    
                 int conditioned = 0;
                 bool bFirst = true;
                 for(int i = 0; i < var.inRules.Length; i ++)

@@ -23,7 +23,7 @@ namespace MassGen
         public string toolMessage;      // toolAlias_messagename
         public string notifyMessage;    // .input_notifyMsgType.xpathvalue
         public string msgId;            // MASS_FILTER_ID_tid_messagename
-        public string vairable;         // tid_messagename_xpath
+        public string variable;         // tid_messagename_xpath
         public bool[] inRules;          // is the variable used in any of the rules?
         /// <summary>
         /// Parse and Parse1 raise this once per rule, however often the rule uses the variable.

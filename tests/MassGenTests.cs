@@ -209,9 +209,9 @@ namespace MassGen.Tests
             Hashtable variables = new Hashtable();
             foreach (string name in new[] { "temp_reading", "temp_humid", "temp_hum" })
             {
-                MassVariable variable = new MassVariable();
-                variable.vairable = "MASS_VAR_" + name;
-                variables.Add(name, variable);
+                MassVariable massvar = new MassVariable();
+                massvar.variable = "MASS_VAR_" + name;
+                variables.Add(name, massvar);
             }
             ExprParser parser = new ExprParser(variables);
             parser.SetIndex(3);
