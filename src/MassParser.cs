@@ -472,13 +472,13 @@ namespace MassGen
                     // target of a parameter setting.
                     if (mMasslets.ContainsKey(p11[0].Trim()))
                     {
-                        MassComponent number = (MassComponent)mMasslets[p11[0].Trim()];
-                        param.compnName = (string)(number.name);
+                        MassComponent masslet = (MassComponent)mMasslets[p11[0].Trim()];
+                        param.compnName = masslet.name;
                         // Parameter keys carry the alias prefix given by ParseComponent, so the
                         // lookup must build the same "alias_name" form.
-                        string sparam = number.alias + '_' + p11[1].Trim();
-                        if (((Hashtable)(number.paramlist)).ContainsKey(sparam))
-                            param.paramName = (string)sparam;
+                        string sparam = masslet.alias + '_' + p11[1].Trim();
+                        if (masslet.paramlist.ContainsKey(sparam))
+                            param.paramName = sparam;
                         else
                             throw new Exception("parameter name error in the parameter setting!");
 
@@ -516,19 +516,19 @@ namespace MassGen
                     ActArch arch;
                     if (p11[0].Trim() == "MASSWARE")
                     {
-                        arch.outCompnName = (string)"MASSWARE_AGENT_PID";
+                        arch.outCompnName = "MASSWARE_AGENT_PID";
                         if (p11[1].Trim() == "IN")
-                            arch.outIntfName = (string)"MASS_MSG_DATA_INPUT";
+                            arch.outIntfName = "MASS_MSG_DATA_INPUT";
                         else
                             throw new Exception("no such input interface in MassWare!");
 
                         if (mMasslets.ContainsKey(p12[0].Trim()))
                         {
-                            MassComponent p12number = (MassComponent)mMasslets[p12[0].Trim()];
-                            arch.inCompnName = (string)(p12number.name);
-                            string p12param = p12number.alias + '_' + p12[1].Trim();
-                            if (((Hashtable)(p12number.intflist)).ContainsKey(p12param))
-                                arch.inIntfName = (string)p12param;
+                            MassComponent inMasslet = (MassComponent)mMasslets[p12[0].Trim()];
+                            arch.inCompnName = inMasslet.name;
+                            string inIntf = inMasslet.alias + '_' + p12[1].Trim();
+                            if (inMasslet.intflist.ContainsKey(inIntf))
+                                arch.inIntfName = inIntf;
                             else
                                 throw new Exception("interface name error in the architecture setting!");
                         }
@@ -537,15 +537,15 @@ namespace MassGen
                     }
                     else if (p12[0].Trim() == "MASSWARE")
                     {
-                        arch.inCompnName = (string)"MASSWARE_AGENT_PID";
-                        arch.inIntfName = (string)p12[1].Trim();
+                        arch.inCompnName = "MASSWARE_AGENT_PID";
+                        arch.inIntfName = p12[1].Trim();
                         if (mMasslets.ContainsKey(p11[0].Trim()))
                         {
-                            MassComponent p11number = (MassComponent)mMasslets[p11[0].Trim()];
-                            arch.outCompnName = (string)(p11number.name);
-                            string p11param = p11number.alias + '_' + p11[1].Trim();
-                            if (((Hashtable)(p11number.intflist)).ContainsKey(p11param))
-                                arch.outIntfName = (string)p11param;
+                            MassComponent outMasslet = (MassComponent)mMasslets[p11[0].Trim()];
+                            arch.outCompnName = outMasslet.name;
+                            string outIntf = outMasslet.alias + '_' + p11[1].Trim();
+                            if (outMasslet.intflist.ContainsKey(outIntf))
+                                arch.outIntfName = outIntf;
                             else
                                 throw new Exception("interface name error in the architecture setting!");
                         }
@@ -556,16 +556,16 @@ namespace MassGen
                     {
                         if (mMasslets.ContainsKey(p11[0].Trim()) == true && mMasslets.ContainsKey(p12[0].Trim()) == true)
                         {
-                            MassComponent p11number = (MassComponent)mMasslets[p11[0].Trim()];
-                            MassComponent p12number = (MassComponent)mMasslets[p12[0].Trim()];
-                            arch.outCompnName = (string)(p11number.name);
-                            arch.inCompnName = (string)(p12number.name);
-                            string p11param = p11number.alias + '_' + p11[1].Trim();
-                            string p12param = p12number.alias + '_' + p12[1].Trim();
-                            if (((Hashtable)(p11number.intflist)).ContainsKey(p11param) == true && ((Hashtable)(p12number.intflist)).ContainsKey(p12param) == true)
+                            MassComponent outMasslet = (MassComponent)mMasslets[p11[0].Trim()];
+                            MassComponent inMasslet = (MassComponent)mMasslets[p12[0].Trim()];
+                            arch.outCompnName = outMasslet.name;
+                            arch.inCompnName = inMasslet.name;
+                            string outIntf = outMasslet.alias + '_' + p11[1].Trim();
+                            string inIntf = inMasslet.alias + '_' + p12[1].Trim();
+                            if (outMasslet.intflist.ContainsKey(outIntf) == true && inMasslet.intflist.ContainsKey(inIntf) == true)
                             {
-                                arch.outIntfName = (string)p11param;
-                                arch.inIntfName = (string)p12param;
+                                arch.outIntfName = outIntf;
+                                arch.inIntfName = inIntf;
                             }
                             else
                                 throw new Exception("interface name error in the architecture setting!");
@@ -819,7 +819,7 @@ namespace MassGen
                     {
                         // Rules are emitted in document order as one if / else-if chain, so when
                         // several conditions hold only the earliest rule in the file fires.
-                        this.GenerateRule((MassRule)mMassRules[i], bFirst);
+                        this.GenerateRule(mMassRules[i], bFirst);
                         bFirst = false;
                         conditioned++;
                     }
@@ -997,7 +997,7 @@ namespace MassGen
                             m_sWriter.WriteLine("    paramList = (ParamSetting *)(s->sync_pkt + len);");
                             for(i = 0; i < rule.ract.paramList.Count; i++)
                             {
-                                ActParam param = (ActParam)(rule.ract.paramList[i]);
+                                ActParam param = rule.ract.paramList[i];
                                 m_sWriter.WriteLine("    paramList[" + i + "].component_pid = " + param.compnName + ";");
                                 m_sWriter.WriteLine("    paramList[" + i + "].component_msg_type = " + param.paramName + ";");
                                 m_sWriter.WriteLine("    paramList[" + i + "].value = " + param.paramValue + ";");
@@ -1013,7 +1013,7 @@ namespace MassGen
                             m_sWriter.WriteLine("    archList = (ArchSetting *)(s->sync_pkt + len);");
                             for(i = 0; i < rule.ract.archList.Count; i++)
                             {
-                                ActArch arch = (ActArch)(rule.ract.archList[i]);
+                                ActArch arch = rule.ract.archList[i];
                                 m_sWriter.WriteLine("    archList[" + i + "].sender_pid = " + arch.outCompnName + ";");
                                 m_sWriter.WriteLine("    archList[" + i + "].sender_msg_type = " + arch.outIntfName + ";");
                                 m_sWriter.WriteLine("    archList[" + i + "].recver_pid = " + arch.inCompnName + ";");
