@@ -1127,9 +1127,9 @@ namespace MassGen
         
         }
 
-        private void GenerateRule(MassRule rule, bool bf)
+        private void GenerateRule(MassRule rule, bool bFirst)
         {
-            if(bf)
+            if(bFirst)
                 m_sWriter.WriteLine("    if "+ rule.cond.expr + " {");
             else
                 m_sWriter.WriteLine("    else if "+ rule.cond.expr + " {");
@@ -1148,11 +1148,11 @@ namespace MassGen
             
         }
 
-        private void GenerateActuator(MassActuator act, bool bf)
+        private void GenerateActuator(MassActuator act, bool bDefault)
         {
-            // bf only picks the indentation: four spaces at the top of the timer case, six inside
-            // a rule's if block.
-            string space = (bf == true) ? SPACE4 : SPACE6;
+            // bDefault only picks the indentation: four spaces for the default connections at the
+            // top of the timer case, six inside a rule's if block.
+            string space = (bDefault == true) ? SPACE4 : SPACE6;
             
             foreach(ActArch arch in act.archList)
             {
