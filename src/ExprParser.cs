@@ -146,7 +146,7 @@ namespace MassGen
                         // becomes "s->a_var>1".
                         parseResult += "s->" + massvar.variable;
 
-                        // Counted once per rule, as in Parse1.
+                        // Counted once per rule, as in ParseByReplace.
                         if (massvar.inRules[mRuleIdx] == false)
                         {
                             massvar.inRules[mRuleIdx] = true;
@@ -172,7 +172,7 @@ namespace MassGen
             return parseResult;
         }
 
-        public string Parse1(string strexpr)
+        public string ParseByReplace(string strexpr)
         {
             string strresult = strexpr;
             IDictionaryEnumerator iter = tbVariables.GetEnumerator();

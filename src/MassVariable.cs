@@ -26,7 +26,8 @@ namespace MassGen
         public string variable;         // tid_messagename_xpath
         public bool[] inRules;          // is the variable used in any of the rules?
         /// <summary>
-        /// Parse and Parse1 raise this once per rule, however often the rule uses the variable.
+        /// Parse and ParseByReplace raise this once per rule, however often the rule uses the
+        /// variable.
         /// </summary>
         public int refRuleNum;          // result[i] is rule[i], variable is refereneced or not
     }

@@ -204,7 +204,7 @@ namespace MassGen.Tests
         }
 
         [Fact]
-        public void Parse1SubstitutesAndCountsOncePerRule()
+        public void ParseByReplaceSubstitutesAndCountsOncePerRule()
         {
             Hashtable variables = new Hashtable();
             foreach (string name in new[] { "temp_reading", "temp_humid", "temp_hum" })
@@ -217,7 +217,7 @@ namespace MassGen.Tests
             parser.SetIndex(3);
 
             Assert.Equal("s->MASS_VAR_temp_reading * 2.5 + s->MASS_VAR_temp_humid - s->MASS_VAR_temp_reading",
-                parser.Parse1("temp.reading * 2.5 + temp.humid - temp.reading"));
+                parser.ParseByReplace("temp.reading * 2.5 + temp.humid - temp.reading"));
             MassVariable reading = (MassVariable)variables["temp_reading"];
             Assert.True(reading.inRules[3]);
             Assert.Equal(1, reading.refRuleNum);
