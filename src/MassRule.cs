@@ -10,11 +10,11 @@ namespace MassGen
 
         public int index;
         public MassCondition cond;  // if this is null, then it is a default rule
-        public MassActuator pact; // priority  6: inactuator
+        public MassActuator pact; // proactive: run on the node when the rule fires
         /// <summary>
-        /// pact and ract are separate so a rule can carry both a priority and a recurrent actuator;
+        /// pact and ract are separate so a rule can carry both a proactive and a reactive actuator;
         /// ract stays null when unset.
         /// </summary>
-        public MassActuator ract; // recurrent 5: nextram   4: actuator    3: recurrent inactuator
+        public MassActuator ract; // reactive: sent in the sync packet
     }
 }

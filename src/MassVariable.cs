@@ -18,17 +18,17 @@ namespace MassGen
         /// </summary>
         public const int MAXRULENUM = 10;   // max rules per massscript.
 
-        public string toolAlias;        // be waiting variable
-        public string toolName;         // component that declared the notify interface
+        public string toolAlias;        // alias of the component that declared the notify interface
+        public string toolName;         // name of that component
         public string toolMessage;      // toolAlias_messagename
-        public string notifyMessage;    // .input_notifyMsgType.xpathvalue
-        public string msgId;            // MASS_FILTER_ID_tid_messagename
-        public string variable;         // tid_messagename_xpath
-        public bool[] inRules;          // is the variable used in any of the rules?
+        public string notifyMessage;    // MASS_MSG_toolMessage
+        public string msgId;            // MOD_MSG_START + message number
+        public string variable;         // MASS_VAR_toolMessage, the field in app_state_t
+        public bool[] inRules;          // inRules[i]: is the variable used in rule i?
         /// <summary>
         /// Parse and ParseByReplace raise this once per rule, however often the rule uses the
         /// variable.
         /// </summary>
-        public int refRuleNum;          // result[i] is rule[i], variable is refereneced or not
+        public int refRuleNum;          // number of rules that use the variable
     }
 }
