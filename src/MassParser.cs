@@ -23,7 +23,7 @@ namespace MassGen
 
     class MassParser
     {
-        private const int MASS_MSG_BASE = 50;
+        private const int MASS_MSG_BASE = MassVariable.MASSMSGDIFF;
 
         private Hashtable mMassTools = null;
         private Hashtable mMasslets = null;
