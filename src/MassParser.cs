@@ -418,7 +418,7 @@ namespace MassGen
                 m_xReader.ReadEndElement();
                 act.archList = this.ParseSetArch(strArch);
                 
-                // update output interface for MASSWARE (fake componnent)
+                // update output interface for MASSWARE (fake component)
                 for(int i = 0; i < act.archList.Count; i ++)
                 {
                     // Connections into the agent itself are rewritten to its data output message,
